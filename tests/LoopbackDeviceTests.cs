@@ -7,7 +7,7 @@ using Xunit;
 
 // Each test works in a fresh folder, the stand-in Windows folder: a copy of INF/ and its own
 // devices.txt, read by the setupapi stand-in built beside the program.
-public class LoopbackDeviceTests
+public class LoopbackDeviceTests : IDisposable
 {
     private const string Usage = "Use --probe, --install or --remove, optionally followed by --rms.";
     private const string Unavailable = "The Microsoft inbox loopback driver is unavailable.";
@@ -16,15 +16,20 @@ public class LoopbackDeviceTests
     private const string Rms = @"ROOT\GARSAZA_ALLSTAR_RMS\0000";
     private static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
 
-    private static string NewFolder(bool withInf = true)
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "loopback-" + Guid.NewGuid().ToString("N"));
+
+    public LoopbackDeviceTests()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "loopback-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(folder, "INF"));
-        if (withInf) { File.Copy(Path.Combine(Output, "INF", "netloop.inf"), Path.Combine(folder, "INF", "netloop.inf")); }
-        return folder;
+        File.Copy(Path.Combine(Output, "INF", "netloop.inf"), Path.Combine(folder, "INF", "netloop.inf"));
     }
 
-    private static int Run(string folder, out Dictionary<string, object> json, out string error, params string[] args)
+    public void Dispose()
+    {
+        Directory.Delete(folder, true);
+    }
+
+    private int Run(out Dictionary<string, object> json, out string error, params string[] args)
     {
         var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Output, "LoopbackDevice.exe") + "\" " + string.Join(" ", args))
         {
@@ -48,11 +53,11 @@ public class LoopbackDeviceTests
         return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
     }
 
-    private static Dictionary<string, object> Succeed(string folder, params string[] args)
+    private Dictionary<string, object> Succeed(params string[] args)
     {
         Dictionary<string, object> json;
         string error;
-        Assert.Equal(0, Run(folder, out json, out error, args));
+        Assert.Equal(0, Run(out json, out error, args));
         Assert.Equal("", error);
         return json;
     }
@@ -60,12 +65,11 @@ public class LoopbackDeviceTests
     [Fact]
     public void WrongArgumentsPrintUsageAndExit1()
     {
-        string folder = NewFolder();
         foreach (string[] args in new[] { new[] { "--bogus" }, new string[0], new[] { "--rms", "--rms" } })
         {
             Dictionary<string, object> json;
             string error;
-            Assert.Equal(1, Run(folder, out json, out error, args));
+            Assert.Equal(1, Run(out json, out error, args));
             Assert.Equal(Usage, error);
             Assert.Null(json);
         }
@@ -74,31 +78,29 @@ public class LoopbackDeviceTests
     [Fact]
     public void ProbeReportsTheOwnedInstanceOfEachRole()
     {
-        string folder = NewFolder();
-        Assert.Null(Succeed(folder, "--probe")["owned_instance"]);
-        Assert.Null(Succeed(folder, "--probe", "--rms")["owned_instance"]);
-        Succeed(folder, "--install");
-        Dictionary<string, object> probe = Succeed(folder, "--probe");
+        Assert.Null(Succeed("--probe")["owned_instance"]);
+        Assert.Null(Succeed("--probe", "--rms")["owned_instance"]);
+        Succeed("--install");
+        Dictionary<string, object> probe = Succeed("--probe");
         Assert.Equal("probe", probe["status"]);
         Assert.Equal(Fma21, probe["owned_instance"]);
-        Assert.Null(Succeed(folder, "--rms", "--probe")["owned_instance"]);
-        Succeed(folder, "--install", "--rms");
-        Assert.Equal(Rms, Succeed(folder, "--probe", "--rms")["owned_instance"]);
+        Assert.Null(Succeed("--rms", "--probe")["owned_instance"]);
+        Succeed("--install", "--rms");
+        Assert.Equal(Rms, Succeed("--probe", "--rms")["owned_instance"]);
     }
 
     [Fact]
     public void InstallCreatesEachRoleThenReusesIt()
     {
-        string folder = NewFolder();
-        Dictionary<string, object> created = Succeed(folder, "--install");
+        Dictionary<string, object> created = Succeed("--install");
         Assert.Equal("created", created["status"]);
         Assert.Equal(Fma21, created["pnp_instance_id"]);
         Assert.Equal("Allstar FMA21 Virtual", created["label"]);
         Assert.Equal(false, created["need_reboot"]);
-        Dictionary<string, object> existing = Succeed(folder, "--install");
+        Dictionary<string, object> existing = Succeed("--install");
         Assert.Equal("existing", existing["status"]);
         Assert.Equal(Fma21, existing["pnp_instance_id"]);
-        Dictionary<string, object> rms = Succeed(folder, "--install", "--rms");
+        Dictionary<string, object> rms = Succeed("--install", "--rms");
         Assert.Equal("created", rms["status"]);
         Assert.Equal(Rms, rms["pnp_instance_id"]);
         Assert.Equal("Allstar RMS Virtual", rms["label"]);
@@ -107,29 +109,28 @@ public class LoopbackDeviceTests
     [Fact]
     public void RemoveDeletesEachRoleThenReportsAbsent()
     {
-        string folder = NewFolder();
-        Succeed(folder, "--install");
-        Succeed(folder, "--install", "--rms");
+        Succeed("--install");
+        Succeed("--install", "--rms");
         foreach (var role in new[] { new { args = new[] { "--remove" }, id = Fma21, name = "apparatus" }, new { args = new[] { "--rms", "--remove" }, id = Rms, name = "rms" } })
         {
-            Dictionary<string, object> removed = Succeed(folder, role.args);
+            Dictionary<string, object> removed = Succeed(role.args);
             Assert.Equal("removed", removed["status"]);
             Assert.Equal(role.id, removed["pnp_instance_id"]);
             Assert.Equal(role.name, removed["role"]);
             Assert.Equal(true, removed["need_reboot_known"]);
-            Dictionary<string, object> absent = Succeed(folder, role.args);
+            Dictionary<string, object> absent = Succeed(role.args);
             Assert.Equal("absent", absent["status"]);
             Assert.Null(absent["pnp_instance_id"]);
             Assert.Equal(role.name, absent["role"]);
         }
-        Assert.Null(Succeed(folder, "--probe")["owned_instance"]);
+        Assert.Null(Succeed("--probe")["owned_instance"]);
     }
 
     [Fact]
     public void SessionCallsReturnTheResultWithItsRole()
     {
         string before = Environment.CurrentDirectory;
-        Environment.CurrentDirectory = NewFolder();
+        Environment.CurrentDirectory = folder;
         try
         {
             Dictionary<string, object> created = Parse(LoopbackDevice.SessionInstallJson(true));
@@ -159,12 +160,11 @@ public class LoopbackDeviceTests
     [InlineData(Fma21 + "\t" + NetClass + "\t*MSLOOP2\tAllstar FMA21 Virtual\t1", "--remove", "The Allstar adapter label is already used by another device.")]
     public void ConflictsExit1AndLeaveTheDevicesAsTheyWere(string devices, string arguments, string message)
     {
-        string folder = NewFolder();
         string list = Path.Combine(folder, "devices.txt");
         File.WriteAllText(list, devices + "\n");
         Dictionary<string, object> json;
         string error;
-        Assert.Equal(1, Run(folder, out json, out error, arguments.Split(' ')));
+        Assert.Equal(1, Run(out json, out error, arguments.Split(' ')));
         Assert.Equal(message, error);
         Assert.Null(json);
         Assert.Equal(devices + "\n", File.ReadAllText(list));
@@ -173,14 +173,14 @@ public class LoopbackDeviceTests
     [Fact]
     public void WithoutTheInfProbeAndInstallFailWhileRemoveWorks()
     {
-        string folder = NewFolder(false);
+        File.Delete(Path.Combine(folder, "INF", "netloop.inf"));
         foreach (string operation in new[] { "--probe", "--install" })
         {
             Dictionary<string, object> json;
             string error;
-            Assert.Equal(1, Run(folder, out json, out error, operation));
+            Assert.Equal(1, Run(out json, out error, operation));
             Assert.Equal(Unavailable, error);
         }
-        Assert.Equal("absent", Succeed(folder, "--remove")["status"]);
+        Assert.Equal("absent", Succeed("--remove")["status"]);
     }
 }
