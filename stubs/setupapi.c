@@ -192,10 +192,17 @@ static device *add(device_set *set, const device *d, SP_DEVINFO_DATA *info)
     return &set->items[set->count++];
 }
 
+/* Whether set is a list and info an element record of the right size; else 0 with the error set. */
+static int usable(device_set *set, SP_DEVINFO_DATA *info)
+{
+    return set && info && info->cbSize == sizeof *info ? 1 : fail(ERROR_INVALID_PARAMETER);
+}
+
 /* The element that info names in set, or NULL with the error set. */
 static device *element(device_set *set, SP_DEVINFO_DATA *info)
 {
-    if (!set || !info || info->cbSize != sizeof *info || info->DevInst >= (uint32_t)set->count) {
+    if (!usable(set, info)) return NULL;
+    if (info->DevInst >= (uint32_t)set->count) {
         errno = ERROR_INVALID_PARAMETER;
         return NULL;
     }
@@ -227,7 +234,7 @@ device_set *SetupDiGetClassDevsW(const GUID *cls, const unit *enumerator, void *
 
 int SetupDiEnumDeviceInfo(device_set *set, uint32_t index, SP_DEVINFO_DATA *info)
 {
-    if (!set || !info || info->cbSize != sizeof *info) return fail(ERROR_INVALID_PARAMETER);
+    if (!usable(set, info)) return 0;
     if (index >= (uint32_t)set->count) return fail(ERROR_NO_MORE_ITEMS);
     info->ClassGuid = set->items[index].cls;
     info->DevInst = index;
@@ -346,7 +353,7 @@ int SetupDiCreateDeviceInfoW(device_set *set, const unit *name, const GUID *cls,
     char text[256];
     int count, taken = 1;
     device d = { .cls = *cls };
-    if (!set || !info || info->cbSize != sizeof *info) return fail(ERROR_INVALID_PARAMETER);
+    if (!usable(set, info)) return 0;
     to_utf8(name, 256, text, sizeof text);
     device *all = load(&count);
     if (flags & DICD_GENERATE_ID) {
@@ -368,7 +375,7 @@ int SetupDiOpenDeviceInfoW(device_set *set, const unit *id, void *parent, uint32
 {
     char text[256];
     int count;
-    if (!set || !info || info->cbSize != sizeof *info) return fail(ERROR_INVALID_PARAMETER);
+    if (!usable(set, info)) return 0;
     to_utf8(id, 256, text, sizeof text);
     device *all = load(&count);
     device *d = find(all, count, text);
