@@ -182,14 +182,19 @@ static device_set *new_set(const GUID *cls)
     return set;
 }
 
-static device *add(device_set *set, const device *d, SP_DEVINFO_DATA *info)
+/* Fills info for the element at index in set. */
+static void describe(const device_set *set, uint32_t index, SP_DEVINFO_DATA *info)
+{
+    info->ClassGuid = set->items[index].cls;
+    info->DevInst = index;
+    info->Reserved = 0;
+}
+
+static void add(device_set *set, const device *d, SP_DEVINFO_DATA *info)
 {
     set->items = realloc(set->items, (set->count + 1) * sizeof *set->items);
     set->items[set->count] = *d;
-    info->ClassGuid = d->cls;
-    info->DevInst = (uint32_t)set->count;
-    info->Reserved = 0;
-    return &set->items[set->count++];
+    describe(set, (uint32_t)set->count++, info);
 }
 
 /* Whether set is a list and info an element record of the right size; else 0 with the error set. */
@@ -236,9 +241,7 @@ int SetupDiEnumDeviceInfo(device_set *set, uint32_t index, SP_DEVINFO_DATA *info
 {
     if (!usable(set, info)) return 0;
     if (index >= (uint32_t)set->count) return fail(ERROR_NO_MORE_ITEMS);
-    info->ClassGuid = set->items[index].cls;
-    info->DevInst = index;
-    info->Reserved = 0;
+    describe(set, index, info);
     return 1;
 }
 
