@@ -203,7 +203,7 @@ internal static class LoopbackDevice
     private static bool HasLoopbackHardware(string hardware)
     {
         if (hardware == null) { return false; }
-        return Array.Find(hardware.Split((char)0), delegate(string item)
+        return Array.Find(hardware.Split('\0'), delegate(string item)
         {
             return item.Equals("*MSLOOP", StringComparison.OrdinalIgnoreCase);
         }) != null;
@@ -480,7 +480,7 @@ internal static class LoopbackDevice
             string inf = InboxInf();
             // Probe only scans and needs no administrator rights, reporting the INF path and the
             // owned ID, or null when there is none.
-            var result = (operation == "--install") ? Install(inf) : (object)new { status = "probe", inf = inf, owned_instance = FindOwned() };
+            var result = (operation == "--install") ? Install(inf) : new { status = "probe", inf = inf, owned_instance = FindOwned() };
             Console.WriteLine(new JavaScriptSerializer().Serialize(result));
             return 0;
         }
