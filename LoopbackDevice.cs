@@ -473,8 +473,7 @@ internal static class LoopbackDevice
             // fail if the INF is missing.
             if (operation == "--remove")
             {
-                var removed = Remove();
-                Console.WriteLine(new JavaScriptSerializer().Serialize(removed));
+                Console.WriteLine(new JavaScriptSerializer().Serialize(Remove()));
                 return 0;
             }
             string inf = InboxInf();
