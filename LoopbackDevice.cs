@@ -307,7 +307,7 @@ internal static class LoopbackDevice
         if (guid != NetClass) { throw new InvalidOperationException("Unexpected driver class."); }
         IntPtr list = SetupDiCreateDeviceInfoList(ref guid, IntPtr.Zero);
         if (list == Invalid) { throw new Win32Exception(Marshal.GetLastWin32Error()); }
-        var device2 = NewInfo();
+        var newDevice = NewInfo();
         bool created = false;
         bool installed = false;
         try
@@ -315,30 +315,30 @@ internal static class LoopbackDevice
             // FMA21 passes the root name with flag 1 and lets SetupAPI pick the suffix; RMS passes
             // the full fixed ID with flag 0, and the next check confirms the created ID is exactly
             // that one.
-            Check(SetupDiCreateDeviceInfoW(list, ExactInstance ?? RootName, ref guid, Label, IntPtr.Zero, ExactInstance == null ? 1u : 0u, ref device2), "Create owned loopback element");
-            if (ExactInstance != null && !Instance(list, ref device2).Equals(ExactInstance, StringComparison.OrdinalIgnoreCase))
+            Check(SetupDiCreateDeviceInfoW(list, ExactInstance ?? RootName, ref guid, Label, IntPtr.Zero, ExactInstance == null ? 1u : 0u, ref newDevice), "Create owned loopback element");
+            if (ExactInstance != null && !Instance(list, ref newDevice).Equals(ExactInstance, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException("The RMS device identity did not match the fixed owned instance.");
             }
             // A double null ends the multi-string hardware ID list; this entry is what the later
             // loopback-hardware checks look for.
             byte[] hw = Encoding.Unicode.GetBytes("*MSLOOP\0\0");
-            Check(SetupDiSetDeviceRegistryPropertyW(list, ref device2, 1, hw, (uint)hw.Length), "Set inbox hardware ID");
+            Check(SetupDiSetDeviceRegistryPropertyW(list, ref newDevice, 1, hw, (uint)hw.Length), "Set inbox hardware ID");
             // Once registered, the device exists in the system, so created records that a failed
             // driver install must clean it up.
-            Check(SetupDiCallClassInstaller(25, list, ref device2), "Register owned loopback device");
+            Check(SetupDiCallClassInstaller(25, list, ref newDevice), "Register owned loopback device");
             created = true;
             bool reboot;
-            Check(DiInstallDevice(IntPtr.Zero, list, ref device2, IntPtr.Zero, 0, out reboot), "Install inbox driver on owned device");
+            Check(DiInstallDevice(IntPtr.Zero, list, ref newDevice, IntPtr.Zero, 0, out reboot), "Install inbox driver on owned device");
             installed = true;
-            SetText(list, ref device2, FriendlyNameProperty, Label);
-            return new { status = "created", pnp_instance_id = Instance(list, ref device2), label = Label, need_reboot = reboot };
+            SetText(list, ref newDevice, FriendlyNameProperty, Label);
+            return new { status = "created", pnp_instance_id = Instance(list, ref newDevice), label = Label, need_reboot = reboot };
         }
         finally
         {
             // Removes a device that was registered but never got its driver, so no half-installed
             // owned adapter remains; the result is ignored so the original exception propagates.
-            if (created && !installed) { SetupDiCallClassInstaller(DifRemove, list, ref device2); }
+            if (created && !installed) { SetupDiCallClassInstaller(DifRemove, list, ref newDevice); }
             SetupDiDestroyDeviceInfoList(list);
         }
     }
